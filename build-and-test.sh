@@ -1,0 +1,26 @@
+#!/usr/bin/env bash
+# Installs what is missing (Debian's packages), builds both programs and the tests, starts the
+# server stand-ins and runs all the tests under Mono and Xvfb, in a throwaway HOME that holds a
+# test certificate in Mono's CurrentUser\My store.
+set -euo pipefail
+cd "$(dirname "$0")"
+missing=()
+for package in mono-complete ca-certificates-mono xvfb xdotool openssl; do
+    dpkg -s "$package" >/dev/null 2>&1 || missing+=("$package")
+done
+if [ ${#missing[@]} -gt 0 ]; then
+    apt-get update -qq
+    DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${missing[@]}" >/dev/null
+fi
+dotnet build -c Release 002_DralaTra/DralaTra.csproj
+dotnet build -c Release tests/Tests.csproj
+runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
+[ -f stubs/servers/start.sh ] && bash stubs/servers/start.sh
+export HOME="$(mktemp -d)"
+openssl req -x509 -newkey rsa:2048 -nodes -keyout "$HOME/key.pem" -out "$HOME/cert.pem" -days 30 \
+    -subj "/CN=EMPRESA TESTE LTDA:11222333000181" -extensions v3 -config <(printf '[req]\ndistinguished_name=dn\n[dn]\n[v3]\nbasicConstraints=critical,CA:FALSE\nkeyUsage=critical,digitalSignature\n') 2>/dev/null
+openssl pkcs12 -export -inkey "$HOME/key.pem" -in "$HOME/cert.pem" -out "$HOME/test.pfx" -passout pass:teste \
+    -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1
+certmgr -add -c -p teste My "$HOME/test.pfx" >/dev/null
+certmgr -importKey -c -p teste My "$HOME/test.pfx" >/dev/null
+xvfb-run -a -s "-screen 0 1280x900x24" mono "$runner" tests/bin/Release/net48/TalvoRa.Tests.dll -parallel none
