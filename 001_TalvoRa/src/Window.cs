@@ -125,13 +125,14 @@ namespace TalvoRa {
             }
             Shown += async delegate {
                 // On a background start the first Shown event hides the form. Opacity and the
-                // taskbar entry are then restored, so a later ShowWindow is actually visible.
-                // Under self-test they stay hidden.
+                // taskbar entry are restored first, so a later ShowWindow is actually visible
+                // (Mono maps a hidden form again when its taskbar entry changes). Under self-test
+                // they stay hidden.
                 if (suppressShow) {
                     suppressShow = false;
-                    Hide();
                     Opacity = testing ? 0 : 1;
                     ShowInTaskbar = !testing;
+                    Hide();
                 } else if (!testing && launch != null) {
                     // Clear launch before handling the first launch. Otherwise the repeated-id
                     // check in ReceiveLaunch would treat it as already processed and return
