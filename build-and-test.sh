@@ -23,4 +23,9 @@ openssl pkcs12 -export -inkey "$HOME/key.pem" -in "$HOME/cert.pem" -out "$HOME/t
     -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1
 certmgr -add -c -p teste My "$HOME/test.pfx" >/dev/null
 certmgr -importKey -c -p teste My "$HOME/test.pfx" >/dev/null
-xvfb-run -a -s "-screen 0 1280x900x24" mono "$runner" tests/bin/Release/net48/TalvoRa.Tests.dll -parallel none
+set +e
+xvfb-run -a -s "-screen 0 1280x900x24" mono "$runner" tests/bin/Release/net48/TalvoRa.Tests.dll -parallel none | tee "$HOME/tests.log"
+status=${PIPESTATUS[0]}
+awk '/Total:/ { gsub(",", ""); for (i = 1; i < NF; i++) n[$i] = $(i + 1) }
+    END { print n["Total:"] - n["Failed:"] - n["Errors:"] - n["Skipped:"] " passed, " n["Failed:"] + n["Errors:"] " failed, " n["Skipped:"] " skipped" }' "$HOME/tests.log"
+exit "$status"
