@@ -5,7 +5,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 missing=()
-for package in mono-complete ca-certificates-mono xvfb xdotool openssl; do
+for package in mono-complete ca-certificates-mono xvfb xauth xdotool openssl curl; do
     dpkg -s "$package" >/dev/null 2>&1 || missing+=("$package")
 done
 if [ ${#missing[@]} -gt 0 ]; then
