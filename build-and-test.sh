@@ -15,7 +15,7 @@ fi
 dotnet build -c Release 002_DralaTra/DralaTra.csproj
 dotnet build -c Release tests/Tests.csproj
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
-[ -f stubs/servers/start.sh ] && bash stubs/servers/start.sh
+bash stubs/servers/start.sh
 export HOME="$(mktemp -d)"
 openssl req -x509 -newkey rsa:2048 -nodes -keyout "$HOME/key.pem" -out "$HOME/cert.pem" -days 30 \
     -subj "/CN=EMPRESA TESTE LTDA:11222333000181" -extensions v3 -config <(printf '[req]\ndistinguished_name=dn\n[dn]\n[v3]\nbasicConstraints=critical,CA:FALSE\nkeyUsage=critical,digitalSignature\n') 2>/dev/null

@@ -98,8 +98,10 @@ namespace TalvoRa.Tests
                 Assert.Equal(request.requestId, response["requestId"]);
                 using (var signer = new X509Certificate2(Convert.FromBase64String(response["certificateDer"])))
                 using (RSA key = signer.GetRSAPublicKey())
+                {
+                    Assert.Equal(certificate.Thumbprint, signer.Thumbprint);
                     Assert.True(key.VerifyData(Encoding.UTF8.GetBytes(request.message), Convert.FromBase64String(response["signatureBase64"]), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
-                Assert.Equal(certificate.Thumbprint, new X509Certificate2(Convert.FromBase64String(response["certificateDer"])).Thumbprint);
+                }
                 Request expired = Challenge(Core.Now() - 1);
                 Assert.Equal("Teste inválido ou vencido. Gere outro no Gestor.", Assert.ThrowsAny<Exception>(() => Core.Respond(expired, certificate)).Message);
             }
