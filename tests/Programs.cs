@@ -118,6 +118,27 @@ namespace TalvoRa.Tests
         }
 
         [Fact]
+        public void ARunningConnectorStopsTheUpgradeAndItsFilesStay()
+        {
+            string home = Temp(), folder = Path.Combine(home, ".local/share/Programs/DRAREVIO Conector"), exe = Path.Combine(folder, "DRAREVIO-Conector.exe");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(exe, "old");
+            Assert.Equal(0, Run(Installer, "--upgrade", home));
+            Func<string[]> files = () => Directory.GetFiles(folder).Select(file => file + File.GetLastWriteTimeUtc(file).Ticks).ToArray();
+            string[] before = files();
+            using (var resident = Start(exe, "--background", home))
+            {
+                try
+                {
+                    Assert.True(Until(() => File.ReadAllText("/proc/" + resident.Id + "/maps").Contains(exe)));
+                    Assert.Equal(1, Run(Installer, "--upgrade", home, answer: true));
+                    Assert.Equal(before, files());
+                }
+                finally { resident.Kill(); }
+            }
+        }
+
+        [Fact]
         public void UpgradeKeepsThePriorChoicesAndRemoveTakesBackOnlyItsOwn()
         {
             string home = Temp(), folder = Path.Combine(home, ".local/share/Programs/DRAREVIO Conector"), exe = Path.Combine(folder, "DRAREVIO-Conector.exe");
