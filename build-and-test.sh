@@ -17,8 +17,16 @@ dotnet build -c Release tests/Tests.csproj
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 bash stubs/servers/start.sh
 export HOME="$(mktemp -d)"
-openssl req -x509 -newkey rsa:2048 -nodes -keyout "$HOME/key.pem" -out "$HOME/cert.pem" -days 30 \
-    -subj "/CN=EMPRESA TESTE LTDA:11222333000181" -extensions v3 -config <(printf '[req]\ndistinguished_name=dn\n[dn]\n[v3]\nbasicConstraints=critical,CA:FALSE\nkeyUsage=critical,digitalSignature\n') 2>/dev/null
+# Mono's store drops a private key whose D, DP, DQ or InverseQ is a byte short (about 1 in 11 keys).
+full_length() {
+    openssl rsa -in "$1" -text -noout | awk '/^[a-zA-Z]/ { f = $1 } /^ / { gsub(/[ :]/, ""); v[f] = v[f] $0 }
+        END { for (k in v) sub(/^00/, "", v[k]); exit !(length(v["privateExponent:"]) == 512 && length(v["exponent1:"]) == 256 &&
+            length(v["exponent2:"]) == 256 && length(v["coefficient:"]) == 256) }'
+}
+until [ -f "$HOME/key.pem" ] && full_length "$HOME/key.pem"; do
+    openssl req -x509 -newkey rsa:2048 -nodes -keyout "$HOME/key.pem" -out "$HOME/cert.pem" -days 30 \
+        -subj "/CN=EMPRESA TESTE LTDA:11222333000181" -extensions v3 -config <(printf '[req]\ndistinguished_name=dn\n[dn]\n[v3]\nbasicConstraints=critical,CA:FALSE\nkeyUsage=critical,digitalSignature\n') 2>/dev/null
+done
 openssl pkcs12 -export -inkey "$HOME/key.pem" -in "$HOME/cert.pem" -out "$HOME/test.pfx" -passout pass:teste \
     -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1
 certmgr -add -c -p teste My "$HOME/test.pfx" >/dev/null
