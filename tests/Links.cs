@@ -2,10 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
 using System.Text;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
+using System.Xml;
 using Xunit;
 
 namespace TalvoRa.Tests
@@ -62,6 +65,26 @@ namespace TalvoRa.Tests
             await Remote.Post(new { operation = "complete", id = launch.Id, token = launch.Token, status = result.status, xml = result.xml, message = result.message,
                 proof = NationalEmission.Proof(launch.Id, proof, certificate) }, true, true);
             return Tuple.Create(result, canSend);
+        }
+
+        /// <summary>The XML with its signature replaced by one over the element with that Id, by this certificate.</summary>
+        static string Resigned(string xml, string id, X509Certificate2 certificate)
+        {
+            var doc = new XmlDocument { PreserveWhitespace = true };
+            doc.LoadXml(xml);
+            doc.DocumentElement.RemoveChild(doc.DocumentElement["Signature", SignedXml.XmlDsigNamespaceUrl]);
+            using (RSA key = certificate.GetRSAPrivateKey())
+            {
+                var signed = new SignedXml(doc) { SigningKey = key };
+                var reference = new Reference("#" + id);
+                reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
+                signed.AddReference(reference);
+                signed.KeyInfo = new KeyInfo();
+                signed.KeyInfo.AddClause(new KeyInfoX509Data(certificate));
+                signed.ComputeSignature();
+                doc.DocumentElement.AppendChild(doc.ImportNode(signed.GetXml(), true));
+            }
+            return doc.OuterXml;
         }
 
         [Fact]
@@ -152,6 +175,9 @@ namespace TalvoRa.Tests
                 {
                     var pending = new EmissionRequest { dpsId = System.Text.RegularExpressions.Regex.Match(issued.Item1.xml, "Id=\"(DPS[0-9A-Z]{42})\"").Groups[1].Value };
                     Assert.Equal("Assinatura da NFS-e inválida.", (await Assert.ThrowsAnyAsync<Exception>(() => NationalEmission.Execute(pending, certificate, false))).Message);
+                    // Signed anew by a certificate that no trusted authority issued.
+                    tampered = NationalEmission.Json().Serialize(new { chaveAcesso = key, nfseXmlGZipB64 = NationalEmission.Compress(Resigned(issued.Item1.xml, "NFS" + key, certificate)) });
+                    Assert.Equal("Assinatura da NFS-e inválida.", (await Assert.ThrowsAnyAsync<Exception>(() => NationalEmission.Execute(pending, certificate, false))).Message);
                 }
                 finally { NationalEmission.testTransport = null; }
             }
@@ -200,6 +226,8 @@ namespace TalvoRa.Tests
                     Assert.Equal("saved", diagnostics.EventCapture);
                 }
                 finally { NationalEmission.testTransport = null; }
+                Assert.Equal("Assinatura fiscal do evento inválida.", Assert.ThrowsAny<Exception>(() =>
+                    NationalCancellation.CheckEvent(Resigned(cancelled.Item1.xml, "EVT" + pending.key + "101101001", certificate), pending)).Message);
             }
         }
     }

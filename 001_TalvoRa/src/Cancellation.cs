@@ -91,9 +91,10 @@ static void CheckEventCore(string xml,CancellationRequest r)
     // signature could cover some other part of the document.
     s.LoadXml(signature);if(s.SignedInfo.References.Count!=1||((Reference)s.SignedInfo.References[0]).Uri!="#"+evento.GetAttribute("Id"))throw new Exception("Referência de assinatura inválida.");
     foreach(Transform transform in((Reference)s.SignedInfo.References[0]).TransformChain)if(transform.Algorithm!="http://www.w3.org/2000/09/xmldsig#enveloped-signature"&&transform.Algorithm!="http://www.w3.org/TR/2001/REC-xml-c14n-20010315"&&transform.Algorithm!="http://www.w3.org/2001/10/xml-exc-c14n#WithComments")throw new Exception("Transformação não permitida.");
-    // The signature is verified against the certificate embedded in the event itself, with the
-    // second argument true, so only the signature is checked.
-    var cert=One(signature,"ds:KeyInfo/ds:X509Data/ds:X509Certificate",ns);using(var c=new X509Certificate2(Convert.FromBase64String(cert.InnerText)))if(!s.CheckSignature(c,true))throw new Exception("Assinatura fiscal do evento inválida.");
+    // The signature is verified against the certificate embedded in the event, and that certificate
+    // must chain to a trusted root. Only the offline self-test, which answers through testTransport
+    // with its own test certificate, checks the signature alone.
+    var cert=One(signature,"ds:KeyInfo/ds:X509Data/ds:X509Certificate",ns);using(var c=new X509Certificate2(Convert.FromBase64String(cert.InnerText)))if(!s.CheckSignature(c,NationalEmission.testTransport!=null))throw new Exception("Assinatura fiscal do evento inválida.");
 }
 static void EventPayloads(object data,List<string> output)
 {

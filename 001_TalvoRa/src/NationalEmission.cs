@@ -138,9 +138,9 @@ namespace TalvoRa
             // Only the transforms listed here may appear in the reference chain.
             foreach (Transform t in ((Reference)sxml.SignedInfo.References[0]).TransformChain) if (t.Algorithm != "http://www.w3.org/2000/09/xmldsig#enveloped-signature" && t.Algorithm != "http://www.w3.org/TR/2001/REC-xml-c14n-20010315" && t.Algorithm != "http://www.w3.org/2001/10/xml-exc-c14n#WithComments") throw new Exception("Transformação de assinatura não permitida.");
             XmlNode certNode = sig.SelectSingleNode("ds:KeyInfo/ds:X509Data/ds:X509Certificate", ns); if (certNode == null) throw new Exception("Certificado da assinatura fiscal ausente.");
-            // Passing true checks only the cryptographic signature against the embedded
-            // certificate; the certificate chain is not validated.
-            using (X509Certificate2 cert = new X509Certificate2(Convert.FromBase64String(certNode.InnerText))) if (!sxml.CheckSignature(cert, true)) throw new Exception("Assinatura da NFS-e inválida.");
+            // Passing false checks the signature against the embedded certificate and that
+            // certificate's chain to a trusted root.
+            using (X509Certificate2 cert = new X509Certificate2(Convert.FromBase64String(certNode.InnerText))) if (!sxml.CheckSignature(cert, false)) throw new Exception("Assinatura da NFS-e inválida.");
         }
         static async Task<EmissionResult> Invoice(NationalReply reply, EmissionRequest request, X509Certificate2 cert)
         {

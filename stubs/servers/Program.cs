@@ -7,7 +7,7 @@
 // - the national NFS-e API: https://sefin.producaorestrita.nfse.gov.br/API/SefinNacional and
 //   https://sefin.nfse.gov.br/SefinNacional (DPS, NFS-e, events), https://adn.producaorestrita.nfse.gov.br/danfse/
 //   and https://adn.nfse.gov.br/danfse/ (the DANFSe PDF). Its NFS-e and events are signed by a
-//   certificate of its own, made at start.
+//   certificate of its own, issued at start by start.sh's local CA.
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.IO.Compression;
@@ -35,8 +35,9 @@ builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, 4
 var app = builder.Build();
 
 using var authorityKey = RSA.Create(2048);
+using var issuer = X509Certificate2.CreateFromPemFile(Path.Combine(folder, "ca.pem"), Path.Combine(folder, "ca.key"));
 using var authority = new CertificateRequest("CN=Autoridade NFS-e (stand-in)", authorityKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
-    .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
+    .Create(issuer, issuer.NotBefore, DateTimeOffset.UtcNow.AddYears(1), RandomNumberGenerator.GetBytes(16));
 var requests = new ConcurrentDictionary<string, Pending>();
 var invoices = new ConcurrentDictionary<string, Invoice>();
 var dpsKeys = new ConcurrentDictionary<string, string>();

@@ -1,8 +1,9 @@
 #!/usr/bin/env bash
 # Starts the stand-in for the Gestor portal and the national NFS-e API (Program.cs) on
 # 127.0.0.1:443: makes a local CA and a certificate for the five host names, trusts the CA for
-# Mono (update-ca-certificates, then cert-sync), maps the names to 127.0.0.1 in /etc/hosts, starts
-# the program in the background and waits until it answers. Run as root. Log: $STATE/server.log.
+# Mono (update-ca-certificates, then cert-sync; its CRL through certmgr), maps the names to
+# 127.0.0.1 in /etc/hosts, starts the program in the background and waits until it answers. Run as
+# root. Log: $STATE/server.log.
 set -euo pipefail
 here="$(cd "$(dirname "$0")" && pwd)"
 state="${STATE:-/var/lib/drarevio-stand-in}"
@@ -19,6 +20,13 @@ openssl x509 -req -in "$state/server.csr" -CA "$state/ca.pem" -CAkey "$state/ca.
 cp "$state/ca.pem" /usr/local/share/ca-certificates/drarevio-stand-in.crt
 update-ca-certificates >/dev/null 2>&1
 cert-sync --quiet /etc/ssl/certs/ca-certificates.crt
+# The CA's (empty) CRL in Mono's machine CA store, so that a chain built with revocation checks has
+# an answer. Mono's store wants it in DER, named *.crl.
+: > "$state/index.txt"
+openssl ca -gencrl -keyfile "$state/ca.key" -cert "$state/ca.pem" -crldays 30 -config <(printf \
+    '[ca]\ndefault_ca=d\n[d]\ndatabase=%s\ndefault_md=sha256\ncrl_extensions=e\n[e]\nauthorityKeyIdentifier=keyid\n' \
+    "$state/index.txt") 2>/dev/null | openssl crl -outform DER -out "$state/ca.crl"
+certmgr -add -crl -m CA "$state/ca.crl" >/dev/null
 for name in "${names[@]}"; do
     grep -q "^127\.0\.0\.1 $name\$" /etc/hosts || echo "127.0.0.1 $name" >> /etc/hosts
 done
