@@ -12,7 +12,7 @@ if [ ${#missing[@]} -gt 0 ]; then
     apt-get update -qq
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${missing[@]}" >/dev/null
 fi
-dotnet build -c Release 002_DralaTra/DralaTra.csproj
+dotnet build -c Release DralaTra/DralaTra.csproj
 dotnet build -c Release tests/Tests.csproj
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 bash stubs/servers/start.sh

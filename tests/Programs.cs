@@ -13,8 +13,8 @@ namespace TalvoRa.Tests
     public class Programs
     {
         internal static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
-        internal static readonly string Connector = Path.Combine(Root, "001_TalvoRa/bin/Release/net48/DRAREVIO-Conector.exe");
-        internal static readonly string Installer = Path.Combine(Root, "002_DralaTra/bin/Release/net48/DRAREVIO-Conector-Instalar.exe");
+        internal static readonly string Connector = Path.Combine(Root, "TalvoRa/bin/Release/net48/DRAREVIO-Conector.exe");
+        internal static readonly string Installer = Path.Combine(Root, "DralaTra/bin/Release/net48/DRAREVIO-Conector-Instalar.exe");
 
         internal static Process Start(string exe, string arguments, string home = null)
         {
