@@ -47,7 +47,7 @@ namespace TalvoRa
     public CancellationWindow(Launch link)
     {
       launch=link;
-      Text="DRAREVIO — cancelamento de NFS-e · "+Welcome.Version();
+      Text="DRAREVIO — cancelamento de NFS-e · "+Product.Version();
       Size=new Size(760,650);
       StartPosition=FormStartPosition.CenterParent;
       var page=new TableLayoutPanel{Dock=DockStyle.Fill,Padding=new Padding(20),RowCount=4,ColumnCount=1};

@@ -14,7 +14,7 @@ namespace TalvoRa {
   readonly Launch launch; EmissionRequest pending;
   readonly ComboBox certificates=new ComboBox(); readonly TextBox summary=new TextBox(); readonly Label status=new Label(); readonly Button send=new Button();
   List<X509Certificate2> items=new List<X509Certificate2>(); bool busy;
-  public EmissionWindow(Launch link){launch=link;Text="DRAREVIO — transmissão NFS-e · 0.6.6";Size=new Size(760,650);StartPosition=FormStartPosition.CenterParent;
+  public EmissionWindow(Launch link){launch=link;Text="DRAREVIO — transmissão NFS-e · "+Product.Version();Size=new Size(760,650);StartPosition=FormStartPosition.CenterParent;
    var table=new TableLayoutPanel(){Dock=DockStyle.Fill,Padding=new Padding(20),RowCount=4,ColumnCount=1};
    table.RowStyles.Add(new RowStyle(SizeType.Percent,100));table.RowStyles.Add(new RowStyle(SizeType.Absolute,50));table.RowStyles.Add(new RowStyle(SizeType.Absolute,60));table.RowStyles.Add(new RowStyle(SizeType.Absolute,100));
    summary.Multiline=true;summary.ReadOnly=true;summary.ScrollBars=ScrollBars.Vertical;summary.Dock=DockStyle.Fill;table.Controls.Add(summary);

@@ -371,7 +371,7 @@ namespace TalvoRa
                 // One log file per UTC day; lines are appended.
                 string file = Path.Combine(folder, "diagnostico-" + DateTime.UtcNow.ToString("yyyyMMdd") + ".log");
                 var line = new System.Text.StringBuilder().Append(DateTime.UtcNow.ToString("o")).Append(" id=").Append(c.Id)
-                    .Append(" stage=").Append(c.Stage).Append(" http=").Append(c.Http).Append(" connector=0.6.6 transforms=")
+                    .Append(" stage=").Append(c.Stage).Append(" http=").Append(c.Http).Append(" connector=").Append(Product.Version()).Append(" transforms=")
                     .Append(c.Transforms)
                     .Append(" api=").Append(new JavaScriptSerializer().Serialize(c.Api));
                 // Follows at most five exceptions down the InnerException chain.

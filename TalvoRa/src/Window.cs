@@ -42,7 +42,7 @@ namespace TalvoRa {
                 Opacity = 0;
                 ShowInTaskbar = false;
             }
-            Text = "DRAREVIO Conector de Certificados — 0.6.6";
+            Text = "DRAREVIO Conector de Certificados — " + Product.Version();
             ClientSize = new Size(800, 650);
             MinimumSize = new Size(720, 620);
             StartPosition = FormStartPosition.CenterScreen;

@@ -1,6 +1,6 @@
 namespace TalvoRa
 {
-    public static class Welcome
+    public static class Product
     {
         public static string Version() => "0.6.6";
     }
