@@ -41,7 +41,7 @@ public static class Core {
    // Only RSA keys, identified by the rsaEncryption OID, pass this filter. A certificate is
    // skipped when it has a key-usage extension without DigitalSignature or is a CA. A thumbprint
    // already listed from the user store is not added again from the machine store.
-   try{store.Open(OpenFlags.OpenExistingOnly);foreach(var cert in store.Certificates){if(!cert.HasPrivateKey||cert.NotBefore>DateTime.Now||cert.NotAfter<=DateTime.Now||list.Any(x=>x.Thumbprint==cert.Thumbprint)){cert.Dispose();continue;}if(cert.PublicKey.Oid.Value!="1.2.840.113549.1.1.1"){cert.Dispose();continue;}var ku=cert.Extensions.OfType<X509KeyUsageExtension>().FirstOrDefault();if(ku!=null&&(ku.KeyUsages&X509KeyUsageFlags.DigitalSignature)==0){cert.Dispose();continue;}if(cert.Extensions.OfType<X509BasicConstraintsExtension>().Any(x=>x.CertificateAuthority)){cert.Dispose();continue;}list.Add(cert);}}catch(System.Security.Cryptography.CryptographicException){}
+   try{store.Open(OpenFlags.OpenExistingOnly);foreach(var cert in store.Certificates){if(!cert.HasPrivateKey||cert.NotBefore>DateTime.Now||cert.NotAfter<=DateTime.Now||list.Any(x=>x.Thumbprint==cert.Thumbprint)){cert.Dispose();continue;}if(cert.PublicKey.Oid.Value!="1.2.840.113549.1.1.1"){cert.Dispose();continue;}var ku=cert.Extensions.OfType<X509KeyUsageExtension>().FirstOrDefault();if(ku!=null&&(ku.KeyUsages&X509KeyUsageFlags.DigitalSignature)==0){cert.Dispose();continue;}if(cert.Extensions.OfType<X509BasicConstraintsExtension>().Any(x=>x.CertificateAuthority)){cert.Dispose();continue;}list.Add(cert);}}catch(CryptographicException){}
   }
   return list;
  }

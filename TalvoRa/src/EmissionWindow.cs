@@ -36,13 +36,13 @@ namespace TalvoRa {
   /// Guards against double clicks and an unloaded request or empty certificate list.
   /// </summary>
   async Task Confirm(){if(busy||pending==null||certificates.SelectedIndex<0)return;
-   if(System.Windows.Forms.MessageBox.Show(this,NationalEmission.EnvironmentOf(pending)=="production"?"Confirma a operação em PRODUÇÃO? O envio poderá emitir uma NFS-e com validade fiscal.":"Confirma a operação em HOMOLOGAÇÃO, sem validade fiscal?","Confirmar ambiente e operação",System.Windows.Forms.MessageBoxButtons.YesNo,System.Windows.Forms.MessageBoxIcon.Question)!=System.Windows.Forms.DialogResult.Yes)return;busy=true;send.Enabled=false;certificates.Enabled=false;
+   if(MessageBox.Show(this,NationalEmission.EnvironmentOf(pending)=="production"?"Confirma a operação em PRODUÇÃO? O envio poderá emitir uma NFS-e com validade fiscal.":"Confirma a operação em HOMOLOGAÇÃO, sem validade fiscal?","Confirmar ambiente e operação",MessageBoxButtons.YesNo,MessageBoxIcon.Question)!=DialogResult.Yes)return;busy=true;send.Enabled=false;certificates.Enabled=false;
    // The request is validated again right before sending, not only when loaded.
    EmissionDiagnostics.Context diagnostics=null;try{try{NationalEmission.Validate(pending,launch);
      var certificate=items[certificates.SelectedIndex];status.Text="Aguardando certificado e autorizador. Informe o PIN somente ao driver.";
      string authority=await Remote.Post(new{action="begin",id=launch.Id,token=launch.Token,proof=NationalEmission.Proof(launch.Id,pending.challenge,certificate)},true,false);
      // A missing "canSend" key counts as false.
-     var received=NationalEmission.Json().Deserialize<Dictionary<string,object>>(authority);bool canSend=received.ContainsKey("canSend")&&System.Convert.ToBoolean(received["canSend"]);
+     var received=NationalEmission.Json().Deserialize<Dictionary<string,object>>(authority);bool canSend=received.ContainsKey("canSend")&&Convert.ToBoolean(received["canSend"]);
      diagnostics=EmissionDiagnostics.Begin();
      // A failed execution still becomes a result, so the completion callback is always attempted
      // and the user is told to query the same DPS.

@@ -339,7 +339,7 @@ namespace TalvoRa
                 if (value.Length <= 256 && Regex.IsMatch(value, @"\Ahttps?://www\.w3\.org/[A-Za-z0-9/#_.-]+\z")) values.Add(value);
                 else values.Add("[nonstandard-or-invalid]");
             }
-            current.Value.Transforms = new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(values);
+            current.Value.Transforms = new JavaScriptSerializer().Serialize(values);
         }
         internal static void CaptureCancellationEvent(string xml)
         {
@@ -370,7 +370,7 @@ namespace TalvoRa
                 Directory.CreateDirectory(folder);
                 // One log file per UTC day; lines are appended.
                 string file = Path.Combine(folder, "diagnostico-" + DateTime.UtcNow.ToString("yyyyMMdd") + ".log");
-                var line = new System.Text.StringBuilder().Append(DateTime.UtcNow.ToString("o")).Append(" id=").Append(c.Id)
+                var line = new StringBuilder().Append(DateTime.UtcNow.ToString("o")).Append(" id=").Append(c.Id)
                     .Append(" stage=").Append(c.Stage).Append(" http=").Append(c.Http).Append(" connector=").Append(Product.Version()).Append(" transforms=")
                     .Append(c.Transforms)
                     .Append(" api=").Append(new JavaScriptSerializer().Serialize(c.Api));
