@@ -215,7 +215,7 @@ internal static void SelfTest(X509Certificate2 cert,string environment="homologa
         string good=r.xml;
         // The tpAmb value is swapped to the other environment, so signing must throw.
         r.xml=r.xml.Replace(environment=="production"?"<tpAmb>1":"<tpAmb>2",environment=="production"?"<tpAmb>2":"<tpAmb>1");
-        bool wrongAmbient=false;try{Sign(r,cert);}catch{wrongAmbient=true;}if(!wrongAmbient)throw new Exception("Production event accepted");
+        bool wrongEnvironment=false;try{Sign(r,cert);}catch{wrongEnvironment=true;}if(!wrongEnvironment)throw new Exception("Production event accepted");
         r.xml=good;
         var doc=Read("<evento xmlns=\""+Ns+"\"><infEvento Id=\"EVT"+r.key+"101101001\"><nSeqEvento>001</nSeqEvento>"+Sign(r,cert)+"</infEvento></evento>");
         if(exclusive)doc.SelectSingleNode("//*[local-name()='nSeqEvento']").InnerText="1";
@@ -248,12 +248,12 @@ internal static void SelfTest(X509Certificate2 cert,string environment="homologa
         if(diag.EventCapture!="saved"||diag.EventFile==null)throw new Exception("Failed event not captured");
         string capturedPath=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"DRAREVIO Conector","logs",diag.EventFile);
         if(File.ReadAllText(capturedPath)!=doc.OuterXml.Replace("Teste de cancelamento","Conteudo adulterado"))throw new Exception("Captured XML changed");
-        var secondId=EmissionDiagnostics.Begin();
+        var second=EmissionDiagnostics.Begin();
         // The second diagnostic reuses the first one's Id, so the capture must refuse to overwrite
         // the existing file.
-        secondId.Id=diag.Id;
+        second.Id=diag.Id;
         EmissionDiagnostics.CaptureCancellationEvent("overwrite");
-        if(secondId.EventCapture!="write-failed"||File.ReadAllText(capturedPath)=="overwrite")throw new Exception("Diagnostic overwrite allowed");
+        if(second.EventCapture!="write-failed"||File.ReadAllText(capturedPath)=="overwrite")throw new Exception("Diagnostic overwrite allowed");
         var oversized=EmissionDiagnostics.Begin();
         // 1,048,577 characters is one more than 1,048,576, so the capture must stop at its size
         // limit.

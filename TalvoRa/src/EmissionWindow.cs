@@ -46,7 +46,7 @@ namespace TalvoRa {
      diagnostics=EmissionDiagnostics.Begin();
      // A failed execution still becomes a result, so the completion callback is always attempted
      // and the user is told to query the same DPS.
-     EmissionResult result;try{result=await NationalEmission.Execute(pending,certificate,canSend);}catch(Exception reception){result=new EmissionResult(){message="A comunicação ou a validação não foi concluída. "+EmissionDiagnostics.ContextMessage(diagnostics)+" Consulte a mesma DPS; não gere outra."+EmissionDiagnostics.Failure(diagnostics,reception)};}
+     EmissionResult result;try{result=await NationalEmission.Execute(pending,certificate,canSend);}catch(Exception exception){result=new EmissionResult(){message="A comunicação ou a validação não foi concluída. "+EmissionDiagnostics.ContextMessage(diagnostics)+" Consulte a mesma DPS; não gere outra."+EmissionDiagnostics.Failure(diagnostics,exception)};}
      // The signed callback text binds request id, status, hashes of the XML and PDF, and the
      // message, one per line.
      string callbackProof="DRAREVIO NFS-e retorno v1\n"+launch.Id+"\n"+result.status+"\n"+NationalEmission.Hash(result.xml)+"\n"+NationalEmission.Hash(result.pdf)+"\n"+result.message;

@@ -215,7 +215,7 @@ namespace TalvoRa
                 if (denied.status != "unknown" || !denied.message.Contains("HTTP 401")) throw new Exception("Missing HTTP diagnosis");
                 if (EmissionDiagnostics.SafeText("secret 11222333000181 https://example.invalid/?token=secret").Contains("11222333000181")) throw new Exception("Diagnostic redaction failed");
                 // 1048577 characters expand one byte past the limit, so decompression must throw.
-                bool rejected413 = false; try { Decompress(Compress(new string('a', 1048577))); } catch { rejected413 = true; } if (!rejected413) throw new Exception("Expansion limit bypassed");
+                bool rejectedExpansion = false; try { Decompress(Compress(new string('a', 1048577))); } catch { rejectedExpansion = true; } if (!rejectedExpansion) throw new Exception("Expansion limit bypassed");
                 bool dtd = false; try { CheckFiscalSignature("<!DOCTYPE a [<!ENTITY b SYSTEM 'file:///c:/Windows/win.ini'>]><a/>", dpsId); } catch { dtd = true; } if (!dtd) throw new Exception("DTD accepted");
             }
             finally { testTransport = null; }

@@ -322,7 +322,7 @@ namespace TalvoRa {
             Launch current = launch;
             // Read the checkbox now. The user could change it while the signing or post is in
             // progress.
-            bool should = remember.Checked;
+            bool rememberChoice = remember.Checked;
             busy = true;
             UpdateActions();
             X509Certificate2 cert = null;
@@ -343,7 +343,7 @@ namespace TalvoRa {
                 await Remote.Post(new { action = "complete", requestId = current.Id, token = current.Token, response = signed });
                 // The saved choice changes only after the server has accepted the result. A failed
                 // post leaves the previous choice as it was.
-                if (should) Remote.Remember(request.cnpj, thumbprint);
+                if (rememberChoice) Remote.Remember(request.cnpj, thumbprint);
                 else Remote.Forget(request.cnpj);
                 // A request is answered only once. Clearing it disables Connect until a new launch
                 // arrives.
