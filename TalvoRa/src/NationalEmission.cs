@@ -151,7 +151,7 @@ namespace TalvoRa
             EmissionResult res = new EmissionResult { status = "authorized", xml = xml, message = EnvironmentOf(request) == "production" ? "NFS-e de produção recebida. Com validade fiscal." : "NFS-e de homologação recebida. Sem validade fiscal." };
             // The access key is the infNFSe Id without its first three characters. It must be
             // exactly 50 digits, because it is appended to the DANFSe URL.
-            XmlDocument doc2 = new XmlDocument(); doc2.XmlResolver = null; doc2.LoadXml(xml); string key = ((XmlElement)doc2.GetElementsByTagName("infNFSe", "http://www.sped.fazenda.gov.br/nfse")[0]).GetAttribute("Id").Substring(3); if (!Regex.IsMatch(key, "^[0-9]{50}$")) throw new Exception("Chave de acesso inválida.");
+            string key = ((XmlElement)doc.GetElementsByTagName("infNFSe", "http://www.sped.fazenda.gov.br/nfse")[0]).GetAttribute("Id").Substring(3); if (!Regex.IsMatch(key, "^[0-9]{50}$")) throw new Exception("Chave de acesso inválida.");
             // A failed PDF download never fails the emission. The PDF is kept only for a 200
             // response of at most 2 MiB that starts with "%PDF-"; otherwise a note is added to the
             // message.
