@@ -29,10 +29,10 @@ if(info.GetAttribute("Id")!="PRE"+r.key+"101101"||One(info,"n:tpAmb",ns).InnerTe
 // characters.
 var e=One(info,"n:e101101",ns);if(One(e,"n:xDesc",ns).InnerText!="Cancelamento de NFS-e"||new List<string>{"1","2","9"}.Contains(One(e,"n:cMotivo",ns).InnerText)==false||One(e,"n:xMotivo",ns).InnerText.Length<15)throw new Exception("Motivo inválido.");}
 /// <summary>
-/// The request expires at most 960 time units after Core.Now() and must not already be expired. The
+/// The request expires at most 960 seconds after Core.Now() and must not already be expired. The
 /// version must be 2 in production and 1 in homologation.
 /// </summary>
-public static void Validate(CancellationRequest r,Launch launch){if(r==null||r.version!=(EnvironmentOf(r)=="production"?2:1)||r.origin!="https://gestor.example"||r.requestId!=launch.Id||launch.Mode!="cancel"||r.expires<=Core.Now()||r.expires>Core.Now()+960)throw new Exception("Solicitação vencida ou inválida.");
+public static void Validate(CancellationRequest r,Launch launch){if(r==null||r.version!=(EnvironmentOf(r)=="production"?2:1)||r.origin!=Core.Origin||r.requestId!=launch.Id||launch.Mode!="cancel"||r.expires<=Core.Now()||r.expires>Core.Now()+960)throw new Exception("Solicitação vencida ou inválida.");
 var doc=Read(r.xml);var ns=Names(doc);var info=One(doc,"/n:pedRegEvento/n:infPedReg",ns);CheckRequest(doc,info,r,ns);
 // A request that already carries a signature is refused, so it is never signed a second time.
 if(doc.GetElementsByTagName("Signature","http://www.w3.org/2000/09/xmldsig#").Count!=0)throw new Exception("Pedido já assinado.");
@@ -85,7 +85,7 @@ static void CheckEventCore(string xml,CancellationRequest r)
     EmissionDiagnostics.Stage("validar-assinatura-cancelamento");
     EmissionDiagnostics.SignatureTransforms(signature,ns);
     // Exclusive canonicalization with comments is added to the allowed list because events
-    // returned by the service may use it. Line 60 admits only the transforms named there.
+    // returned by the service may use it. The transform check below admits only the transforms it names.
     var s=new SignedXml(doc);s.Resolver=null;s.SafeCanonicalizationMethods.Add("http://www.w3.org/2001/10/xml-exc-c14n#WithComments");
     // Exactly one reference is allowed, and it must point at this infEvento. Otherwise a valid
     // signature could cover some other part of the document.

@@ -93,7 +93,7 @@ namespace TalvoRa
                 using (X509Certificate2 cert = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-1), DateTimeOffset.UtcNow.AddDays(1)))
                 {
                     Request parsed = new Request { version = 1, requestId = Guid.NewGuid().ToString(),
-                        origin = "https://gestor.example", company = "TEST ONLY",
+                        origin = Core.Origin, company = "TEST ONLY",
                         cnpj = "11222333000181", expires = Core.Now() + 900 };
                     parsed.message = "DRAREVIO Gestor NFSe - teste de assinatura v1\n" + parsed.origin + "\nEmpresa: " + parsed.cnpj +
                         "\nSolicitacao: " + parsed.requestId + "\nExpira: " + parsed.expires + "\nDesafio: " + new string('a', 64) +
@@ -132,7 +132,7 @@ namespace TalvoRa
                     try { Core.Validate(parsed); }
                     catch { rejectedOrigin = true; }
                     if (!rejectedOrigin) throw new Exception("Foreign origin accepted");
-                    parsed.origin = "https://gestor.example";
+                    parsed.origin = Core.Origin;
                     // One second in the past must already count as expired.
                     parsed.expires = Core.Now() - 1;
                     bool rejectedExpired = false;
