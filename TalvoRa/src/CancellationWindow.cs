@@ -116,8 +116,8 @@ namespace TalvoRa
         }
         // The proof signs the launch id, status, XML hash and message together, so the reported
         // result is bound to this request and certificate.
-        string resultCode="DRAREVIO cancelamento retorno v1\n"+launch.Id+"\n"+result.status+"\n"+NationalEmission.Hash(result.xml)+"\n"+result.message;
-        await Remote.Post(new{operation="complete",id=launch.Id,token=launch.Token,status=result.status,xml=result.xml,message=result.message,proof=NationalEmission.Proof(launch.Id,resultCode,certificate)},true,true);
+        string callbackProof="DRAREVIO cancelamento retorno v1\n"+launch.Id+"\n"+result.status+"\n"+NationalEmission.Hash(result.xml)+"\n"+result.message;
+        await Remote.Post(new{operation="complete",id=launch.Id,token=launch.Token,status=result.status,xml=result.xml,message=result.message,proof=NationalEmission.Proof(launch.Id,callbackProof,certificate)},true,true);
         pending.state=result.status;
         status.Text=result.message+(diagnostic.File==null?"":" Log local: "+diagnostic.File)+(diagnostic.EventFile==null?"":" XML do retorno salvo na mesma pasta: "+diagnostic.EventFile);
       }
